@@ -7,9 +7,9 @@ namespace Downloader.Tests
         [Fact]
         public void FewerThanThreeArgumentsCancelAndEmptyUrlOrPathAreWrongParameters()
         {
-            Assert.Equal(Program.EXIT_CANCEL, Program.Main(new[] { "a", "b" }));
-            Assert.Equal(Program.EXIT_WRONG_PARAMETERS, Program.Main(new[] { "", "b", "rr" }));
-            Assert.Equal(Program.EXIT_WRONG_PARAMETERS, Program.Main(new[] { "a", "", "rr" }));
+            Assert.Equal(Program.EXIT_CANCEL, ProgramRun.Run(new[] { "a", "b" }));
+            Assert.Equal(Program.EXIT_WRONG_PARAMETERS, ProgramRun.Run(new[] { "", "b", "rr" }));
+            Assert.Equal(Program.EXIT_WRONG_PARAMETERS, ProgramRun.Run(new[] { "a", "", "rr" }));
         }
     }
 }
