@@ -70,7 +70,7 @@ namespace Downloader
         }
 
         // This method requests the URL argument, receives the returned stream,
-        // and returns its content as text.
+        // and returns its content as text, or no text when the URL can't be reached.
         public string GetURLData(string URL)
         {
             StringBuilder resultText = new StringBuilder();
@@ -95,7 +95,7 @@ namespace Downloader
             }
             catch (Exception ex)
             {
-                throw ex;
+                return String.Empty;
             }
 
             return resultText.ToString();

@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Net;
 using System.Windows.Forms;
 using Xunit;
 using static Downloader.Tests.ProgramRun;
@@ -19,7 +20,7 @@ namespace Downloader.Tests
         }
 
         [Fact]
-        public void AnUpdateServerThatIsNotOnlineEndsWithNoConnection()
+        public void AnUpdateServerThatIsNotOnlineOrUnreachableEndsWithNoConnection()
         {
             File.WriteAllText(server.Served("currentversion"), "offline");
             try
@@ -29,6 +30,17 @@ namespace Downloader.Tests
             finally
             {
                 File.WriteAllText(server.Served("currentversion"), "online");
+            }
+            // Nothing listens on loopback port 1
+            var proxy = WebRequest.DefaultWebProxy;
+            WebRequest.DefaultWebProxy = new WebProxy("127.0.0.1", 1);
+            try
+            {
+                Assert.Equal(Program.EXIT_NO_CONNECTION, Run(new[] { Installer, server.NewInstallerPath(), "rr" }));
+            }
+            finally
+            {
+                WebRequest.DefaultWebProxy = proxy;
             }
         }
 
