@@ -14,7 +14,7 @@ namespace Downloader
             // WM_KEYDOWN
             if (msg.Msg == 0x0100)
             {
-                var tagName = this.Document.ActiveElement.TagName.ToLower();
+                var tagName = this.Document?.ActiveElement?.TagName.ToLower();
                 if (tagName != "input")
                 {
                     return true;

@@ -301,7 +301,7 @@ namespace Downloader
         {
             if (e.MouseButtonsPressed == MouseButtons.Left)
             {
-                var tagName = this.Browser.Document.ActiveElement.TagName.ToLower();
+                var tagName = this.Browser.Document.ActiveElement?.TagName.ToLower();
                 if (tagName != "input")
                 {
                     RemoveSelection();
@@ -313,7 +313,7 @@ namespace Downloader
         {
             if (e.MouseButtonsPressed == MouseButtons.Left)
             {
-                var tagName = this.Browser.Document.ActiveElement.TagName.ToLower();
+                var tagName = this.Browser.Document.ActiveElement?.TagName.ToLower();
                 if (tagName != "input")
                 {
                     RemoveSelection();
@@ -323,7 +323,7 @@ namespace Downloader
 
         void htmlDoc_ContextMenuShowing(object sender, HtmlElementEventArgs e)
         {
-            var tagName = this.Browser.Document.ActiveElement.TagName.ToLower();
+            var tagName = this.Browser.Document.ActiveElement?.TagName.ToLower();
             if (tagName != "input")
             {
                 e.ReturnValue = false;

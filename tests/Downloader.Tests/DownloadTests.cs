@@ -104,9 +104,11 @@ namespace Downloader.Tests
             server.AddPage("input", page => page.Replace("<body>", "<body><input autofocus>"));
             Assert.True(PreProcessKeyOnPage("rr"));
             Assert.False(PreProcessKeyOnPage("input"));
+            // A browser that has no page yet has no input field either
+            Assert.True(PreProcessKeyOnPage("rr", pageLoaded: false));
         }
 
-        private bool PreProcessKeyOnPage(string application)
+        private bool PreProcessKeyOnPage(string application, bool pageLoaded = true)
         {
             var swallowed = false;
             Run(new[] { LargeInstaller, server.NewInstallerPath(), application }, () =>
@@ -115,7 +117,7 @@ namespace Downloader.Tests
                 var browser = (CustomWebBrowser)form.Controls[0];
                 WaitUntil(() => (bool)form.Invoke(new Func<bool>(() => browser.Document != null)));
                 var keyDown = Message.Create(browser.Handle, 0x0100, (IntPtr)Keys.A, IntPtr.Zero);
-                swallowed = (bool)form.Invoke(new Func<bool>(() => browser.PreProcessMessage(ref keyDown)));
+                swallowed = (bool)form.Invoke(new Func<bool>(() => (pageLoaded ? browser : new CustomWebBrowser()).PreProcessMessage(ref keyDown)));
                 Close(form);
             });
             return swallowed;
