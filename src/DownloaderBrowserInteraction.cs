@@ -206,6 +206,7 @@ namespace Downloader
                             {
                                 e.Cancel = true;
                                 this.resetEvent.Set();
+                                webResponse.Close();
                                 return;
                             }
                             
@@ -256,6 +257,7 @@ namespace Downloader
                         while (readedBytes > 0);
                     }
                 }
+                webResponse.Close();
             }
         }
 

@@ -107,9 +107,6 @@ namespace Downloader.Tests
             Assert.True(started.WaitOne(TimeSpan.FromSeconds(30)), "the update server did not start");
 
             WebRequest.DefaultWebProxy = new WebProxy("127.0.0.1", port);
-            // Each run is a process of its own for a user; here the runs share one process, and the
-            // connections that a run leaves open must not hold up the next
-            ServicePointManager.DefaultConnectionLimit = 100;
             Environment.SetEnvironmentVariable("MONO_BROWSER_ENGINE", "webkit");
         }
 
