@@ -233,7 +233,7 @@ namespace Downloader
 
                                 // Downloading
                                 double remainingBytes = webResponse.ContentLength - downloaded;
-                                double remainingSeconds = remainingBytes / (currentSpeed * 1000);
+                                double remainingSeconds = remainingBytes / (currentSpeed * 1024);
 
                                 int minutes = 0;
                                 double seconds = remainingSeconds;
