@@ -16,7 +16,7 @@ namespace Downloader
         private string ApplicationName;
         private CustomWebBrowser contentRenderer;
 
-        string CURRENT_VERSION_PASSWORD_URL = "http://updates.example/currentversion";
+        string CURRENT_VERSION_URL = "http://updates.example/currentversion";
         string onlinePattern = "online";
 
         public DownloaderForm(string installerUrl, string installerPath, string applicationName)
@@ -46,7 +46,7 @@ namespace Downloader
 
         private void DownloaderForm_Load(object sender, EventArgs e)
         {
-            var versionResponse = this.GetURLData(this.CURRENT_VERSION_PASSWORD_URL);
+            var versionResponse = this.GetURLData(this.CURRENT_VERSION_URL);
             if (!versionResponse.Contains(onlinePattern))
             {
                 Program.ExitApplication(Program.EXIT_NO_CONNECTION);
