@@ -182,7 +182,6 @@ namespace Downloader
                 var webResponse = (HttpWebResponse)request.GetResponse();
                 var stream = webResponse.GetResponseStream();
                 int downloaded = 0;
-                var totalSize = webResponse.ContentLength / 1024.0 / 1024.0;
 
                 CreatePath(InstallerPath);
 
@@ -227,9 +226,9 @@ namespace Downloader
                                 lastReportedTime = nowTime;
 
                                 TimeSpan elapsedSpan = nowTime - startTime;
-                                double secondsElapsed = elapsedSpan.TotalMilliseconds;
+                                double millisecondsElapsed = elapsedSpan.TotalMilliseconds;
 
-                                var currentSpeed = ((double)downloaded * 1000.0) / (secondsElapsed * 1024);
+                                var currentSpeed = (downloaded * 1000.0) / (millisecondsElapsed * 1024);
 
                                 // Downloading
                                 double remainingBytes = webResponse.ContentLength - downloaded;
@@ -249,9 +248,9 @@ namespace Downloader
                                     remainingTimeString = minutes.ToString() + " minutes, " + ((int)seconds).ToString() + " seconds";
                                 }
 
-                                var speedString2 = String.Format("{0:0.00}", currentSpeed) + " KB/s";
+                                var speedString = String.Format("{0:0.00}", currentSpeed) + " KB/s";
 
-                                this.Browser.Invoke(this.speedUpdater, speedString2, remainingTimeString);
+                                this.Browser.Invoke(this.speedUpdater, speedString, remainingTimeString);
                             }
                         }
                         while (readedBytes > 0);

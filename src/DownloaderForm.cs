@@ -80,15 +80,13 @@ namespace Downloader
                 var request = (HttpWebRequest)WebRequest.Create(URL);
                 var webResponse = (HttpWebResponse)request.GetResponse();
                 var stream = webResponse.GetResponseStream();
-                string readedString = null;
                 int readedBytes = 0;
                 do
                 {
                     readedBytes = stream.Read(buffer, 0, buffer.Length);
                     if (readedBytes != 0)
                     {
-                        readedString = System.Text.Encoding.ASCII.GetString(buffer, 0, readedBytes);
-                        resultText.Append(readedString);
+                        resultText.Append(System.Text.Encoding.ASCII.GetString(buffer, 0, readedBytes));
                     }
                 }
                 while (readedBytes > 0);
