@@ -123,7 +123,7 @@ namespace Downloader
                     {
                         File.Delete(InstallerPath);
                     }
-                    catch (Exception ex) { }
+                    catch (Exception) { }
                 }
                 MessageBox.Show("Error occured while downloading update. Check your connection and restart the app" + Environment.NewLine + "Error:" + e.Error.Message);
                 Program.ExitApplication(Program.EXIT_ERROR);
@@ -141,7 +141,7 @@ namespace Downloader
                         {
                             File.Delete(InstallerPath);
                         }
-                        catch (Exception ex) { }
+                        catch (Exception) { }
                     }
                     Program.ExitApplication(Program.EXIT_CANCEL);
                 }
@@ -282,7 +282,7 @@ namespace Downloader
                     {
                         Directory.CreateDirectory(directories);
                     }
-                    catch (Exception ex) { }
+                    catch (Exception) { }
                 }
             }
         }

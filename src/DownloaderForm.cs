@@ -92,7 +92,7 @@ namespace Downloader
                 while (readedBytes > 0);
                 webResponse.Close();
             }
-            catch (Exception ex)
+            catch (Exception)
             {
                 return String.Empty;
             }
